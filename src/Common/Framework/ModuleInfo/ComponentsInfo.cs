@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
 using Lornevia.CommonAndInterfaces.Utility.Logging;
-using Lornevia.CommonAndInterfaces.ManagedInterfaces;
 using Lornevia.CommonAndInterfaces.Utility;
 namespace Lornevia.Common.Framework.ModuleInfo
 {
