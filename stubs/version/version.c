@@ -1,9 +1,9 @@
 /*
  * Stand-in for Windows' version.dll under Mono on Linux, built as libversion.so: the three
  * functions that Win32Imports calls. It reads the RT_VERSION resource of a PE file (PE32 and
- * PE32+) and walks its VS_VERSIONINFO blocks. A text value comes back as a newly malloc'd UTF-8
- * string, which Mono frees after copying it into an out string; a binary value as a pointer
- * into the caller's buffer.
+ * PE32+) and walks its VS_VERSIONINFO blocks. A value comes back as a pointer into the caller's
+ * buffer: a binary value where it stands, a text value as UTF-8 in the room that
+ * GetFileVersionInfoSize leaves after the resource.
  */
 #include <ctype.h>
 #include <stdint.h>
@@ -97,7 +97,8 @@ int GetFileVersionInfoSize(const char *fileName, int *handle)
 		return 0;
 	offset = find_version(data, size, &length);
 	free(data);
-	return offset ? (int)length : 0;
+	/* Room after the resource for each text value as UTF-8, at twice the text's own offset. */
+	return offset ? (int)length * 3 + 1 : 0;
 }
 
 int GetFileVersionInfo(const char *fileName, int handle, int bufferSize, unsigned char *buffer)
@@ -133,7 +134,7 @@ static int key_is(const unsigned char *key, const char *segment, size_t length)
 	return u16(key + 2 * length) == 0;
 }
 
-int VerQueryValue(const unsigned char *block, const char *subBlock, void **value, unsigned *len)
+int VerQueryValue(unsigned char *block, const char *subBlock, void **value, unsigned *len)
 {
 	uint32_t at = 0, end = u16(block), child, childEnd, start, i;
 	size_t length;
@@ -165,10 +166,8 @@ int VerQueryValue(const unsigned char *block, const char *subBlock, void **value
 		*len = u16(block + at + 2);
 		return 1;
 	}
-	/* Text: UTF-16 up to its NUL or the block's end, handed back as UTF-8. */
-	out = text = malloc(3 * (end - start) / 2 + 1);
-	if (!text)
-		return 0;
+	/* Text: UTF-16 up to its NUL or the block's end, handed back as UTF-8; at most 3 bytes a unit. */
+	out = text = (char *)block + u16(block) + 2 * start;
 	for (i = start; i + 1 < end && u16(block + i); i += 2) {
 		uint32_t c = u16(block + i);
 		if (c < 0x80) {

@@ -1,3 +1,6 @@
+using System;
+using System.Runtime.InteropServices;
+
 namespace Lornevia.Common.Framework.ModuleInfo
 {
 	public partial class ComponentsInfo
@@ -18,15 +21,19 @@ namespace Lornevia.Common.Framework.ModuleInfo
 			}
 			byte[] infoBuffer = new byte[size];
 			short* translation;
-			string version;
+			IntPtr version;
 			uint len;
-			if (!Win32Imports.GetFileVersionInfo(fileName, handle, size, infoBuffer)
-				|| !Win32Imports.VerQueryValue(infoBuffer, @"\VarFileInfo\Translation", out translation, out len)
-				|| !Win32Imports.VerQueryValue(infoBuffer, string.Format(@"\StringFileInfo\{0:X4}{1:X4}\FileVersion", translation[0], translation[1]), out version, out len))
+			// The values point into infoBuffer, so it is pinned until they are read.
+			fixed (byte* pinned = infoBuffer)
 			{
-				return "";
+				if (!Win32Imports.GetFileVersionInfo(fileName, handle, size, infoBuffer)
+					|| !Win32Imports.VerQueryValue(infoBuffer, @"\VarFileInfo\Translation", out translation, out len)
+					|| !Win32Imports.VerQueryValue(infoBuffer, string.Format(@"\StringFileInfo\{0:X4}{1:X4}\FileVersion", translation[0], translation[1]), out version, out len))
+				{
+					return "";
+				}
+				return Marshal.PtrToStringAnsi(version);
 			}
-			return version;
 		}
 	}
 }

@@ -6,9 +6,10 @@ namespace Lornevia.Common.Framework.ModuleInfo
 {
 	/// <summary>
 	/// P/Invoke declarations for version.dll. The usual order is GetFileVersionInfoSize, then
-	/// GetFileVersionInfo with a buffer of that size, then VerQueryValue on the filled buffer. The
-	/// string overload returns a text value, and the short* overload, which needs unsafe code,
-	/// returns a raw block such as a translation table.
+	/// GetFileVersionInfo with a buffer of that size, then VerQueryValue on the filled buffer. Both
+	/// overloads return a pointer into that buffer, which stays pinned while it is read: the IntPtr
+	/// one to a text value, the short* one, which needs unsafe code, to a raw block such as a
+	/// translation table.
 	/// </summary>
 	public class Win32Imports
 	{
@@ -41,7 +42,7 @@ namespace Lornevia.Common.Framework.ModuleInfo
 		/// <param name="len">The len.</param>
 		/// <returns>System.Boolean.</returns>
 		[DllImport("version.dll")]
-		public static extern bool VerQueryValue(byte[] pBlock, string pSubBlock, out string pValue, out uint len);
+		public static extern bool VerQueryValue(byte[] pBlock, string pSubBlock, out IntPtr pValue, out uint len);
 
 		/// <summary>
 		/// Verifies the query value.
