@@ -116,18 +116,24 @@ namespace Lornevia.ComponentManagement.ModuleInfo
 			List<string> productPaths = new List<string>();
 			try
 			{
-				RegistryKey root = OpenRegistryKey(Registry.LocalMachine, rootRegistryPath);
-				foreach (string companyName in root.GetSubKeyNames())
+				using (RegistryKey root = OpenRegistryKey(Registry.LocalMachine, rootRegistryPath))
 				{
-					RegistryKey company = root.OpenSubKey(companyName);
-					foreach (string productName in company.GetSubKeyNames())
+					foreach (string companyName in root.GetSubKeyNames())
 					{
-						RegistryKey product = company.OpenSubKey(productName);
-						// Only products with a Components subkey are listed. The RegistryKey
-						// objects opened here are never disposed.
-						if (product.OpenSubKey("Components") != null)
+						using (RegistryKey company = root.OpenSubKey(companyName))
 						{
-							productPaths.Add(rootRegistryPath + "/" + companyName + "/" + productName);
+							foreach (string productName in company.GetSubKeyNames())
+							{
+								using (RegistryKey product = company.OpenSubKey(productName))
+								using (RegistryKey components = product.OpenSubKey("Components"))
+								{
+									// Only products with a Components subkey are listed.
+									if (components != null)
+									{
+										productPaths.Add(rootRegistryPath + "/" + companyName + "/" + productName);
+									}
+								}
+							}
 						}
 					}
 				}
@@ -149,10 +155,12 @@ namespace Lornevia.ComponentManagement.ModuleInfo
 		/// </summary>
 		private void GetBinPath()
 		{
-			RegistryKey product = OpenRegistryKey(Registry.LocalMachine, productRegistryPath);
-			product = product.OpenSubKey("Components");
+			using (RegistryKey productKey = OpenRegistryKey(Registry.LocalMachine, productRegistryPath))
+			using (RegistryKey product = productKey.OpenSubKey("Components"))
+			{
          // A missing "Installation root catalog" value gives "" and so a bin path of just "\bin".
          binPath = product.GetValue("Installation root catalog", "").ToString() + "\\bin";
+			}
 
 		}
 
@@ -169,8 +177,13 @@ namespace Lornevia.ComponentManagement.ModuleInfo
 			foreach (string keyName in registryPath.Split('/'))
 			{
 				// Any missing segment makes key null, and the next OpenSubKey then throws
-				// NullReferenceException.
+				// NullReferenceException. Each key on the way is closed once its subkey is open.
+				RegistryKey parent = key;
 				key = key.OpenSubKey(keyName);
+				if (parent != rootKey)
+				{
+					parent.Close();
+				}
 			}
 			return key;
 		}
@@ -194,12 +207,14 @@ namespace Lornevia.ComponentManagement.ModuleInfo
 		/// </summary>
 		private void GetSystemInfo()
 		{
-			RegistryKey product = OpenRegistryKey(Registry.LocalMachine, productRegistryPath);
-			product = product.OpenSubKey("SystemInfo");
-			// A missing value returns null, so ToString throws NullReferenceException.
-			productName = product.GetValue("Name").ToString();
-			productVersion = product.GetValue("Version").ToString();
-			productVersionInfo = product.GetValue("VersionInfo").ToString();
+			using (RegistryKey productKey = OpenRegistryKey(Registry.LocalMachine, productRegistryPath))
+			using (RegistryKey product = productKey.OpenSubKey("SystemInfo"))
+			{
+				// A missing value returns null, so ToString throws NullReferenceException.
+				productName = product.GetValue("Name").ToString();
+				productVersion = product.GetValue("Version").ToString();
+				productVersionInfo = product.GetValue("VersionInfo").ToString();
+			}
 		}
 	}
 }
