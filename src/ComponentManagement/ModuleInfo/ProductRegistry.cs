@@ -158,8 +158,8 @@ namespace Lornevia.ComponentManagement.ModuleInfo
 			using (RegistryKey productKey = OpenRegistryKey(Registry.LocalMachine, productRegistryPath))
 			using (RegistryKey product = productKey.OpenSubKey("Components"))
 			{
-         // A missing "Installation root catalog" value gives "" and so a bin path of just "\bin".
-         binPath = product.GetValue("Installation root catalog", "").ToString() + "\\bin";
+				// A missing "Installation root catalog" value gives "" and so a bin path of just "\bin".
+				binPath = product.GetValue("Installation root catalog", "").ToString() + "\\bin";
 			}
 
 		}
