@@ -167,7 +167,7 @@ namespace Lornevia.Common.Framework.ModuleInfo
 			foreach (string extension in extensions.Split(';'))
 			{
 				string[] files = Directory.GetFiles(path, extension);
-				foreach (string fileName2 in files)
+				foreach (string fileName in files)
 				{
 					ComponentData componentData = new ComponentData();
 					componentData.IsManaged = true;
@@ -181,7 +181,7 @@ namespace Lornevia.Common.Framework.ModuleInfo
 					{
 						// The assembly is loaded into the current AppDomain and stays loaded, so
 						// the file may stay locked while the process runs.
-						reflectedAssembly = Assembly.LoadFrom(fileName2);
+						reflectedAssembly = Assembly.LoadFrom(fileName);
 					}
 					catch (BadImageFormatException) // Not managed
 					{
@@ -201,9 +201,8 @@ namespace Lornevia.Common.Framework.ModuleInfo
 						MsgLog.LogExMessage("FileLoadException in ModuleInfo.GetComponentData", fileLoadException, MessageType.Error, true);
 						continue;
 					}
-					componentData.Name = Path.GetFileName(fileName2);
-					DateTime lastModifiedTime = File.GetLastWriteTime( fileName2 );
-					componentData.LastModified = lastModifiedTime.ToString();
+					componentData.Name = Path.GetFileName(fileName);
+					componentData.LastModified = File.GetLastWriteTime( fileName ).ToString();
 					if ( componentData.IsManaged )
 					{
 						try
@@ -231,7 +230,7 @@ namespace Lornevia.Common.Framework.ModuleInfo
 					}
 					else // If unmanaged (the version_info-stuff does not isolate process. Ie we can't use Assembly.LoadFrom!
 					{
-						componentData.Version = GetUnmanagedVersion(fileName2);
+						componentData.Version = GetUnmanagedVersion(fileName);
 					}
 					//
 					//	A possibility to tell the world!
