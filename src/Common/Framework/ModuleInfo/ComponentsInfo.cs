@@ -95,8 +95,8 @@ namespace Lornevia.Common.Framework.ModuleInfo
 				do
 				{
 					comparand = handler;
-					OnFoundComponentEventHandler value2 = (OnFoundComponentEventHandler)Delegate.Combine(comparand, value);
-					handler = System.Threading.Interlocked.CompareExchange(ref onFoundComponentHandler, value2, comparand);
+					OnFoundComponentEventHandler newHandler = (OnFoundComponentEventHandler)Delegate.Combine(comparand, value);
+					handler = System.Threading.Interlocked.CompareExchange(ref onFoundComponentHandler, newHandler, comparand);
 
 				} while (handler != comparand);
 			}
@@ -109,8 +109,8 @@ namespace Lornevia.Common.Framework.ModuleInfo
 				do
 				{
 					comparand = handler;
-					OnFoundComponentEventHandler value2 = (OnFoundComponentEventHandler)Delegate.Remove(comparand, value);
-					handler = System.Threading.Interlocked.CompareExchange(ref onFoundComponentHandler, value2, comparand);
+					OnFoundComponentEventHandler newHandler = (OnFoundComponentEventHandler)Delegate.Remove(comparand, value);
+					handler = System.Threading.Interlocked.CompareExchange(ref onFoundComponentHandler, newHandler, comparand);
 
 				} while (handler != comparand);
 			}
