@@ -116,7 +116,7 @@ namespace Lornevia.Common.Framework.ModuleInfo
 			}
 		}
 
-		#region PrivateFuncyions
+		#region PrivateFunctions
 
 		/// <summary>
 		/// Adds the info.
