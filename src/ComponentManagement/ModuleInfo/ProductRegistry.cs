@@ -156,10 +156,10 @@ namespace Lornevia.ComponentManagement.ModuleInfo
 		private void GetBinPath()
 		{
 			using (RegistryKey productKey = OpenRegistryKey(Registry.LocalMachine, productRegistryPath))
-			using (RegistryKey product = productKey.OpenSubKey("Components"))
+			using (RegistryKey components = productKey.OpenSubKey("Components"))
 			{
 				// A missing "Installation root catalog" value gives "" and so a bin path of just "\bin".
-				binPath = product.GetValue("Installation root catalog", "").ToString() + "\\bin";
+				binPath = components.GetValue("Installation root catalog", "").ToString() + "\\bin";
 			}
 
 		}
@@ -208,12 +208,12 @@ namespace Lornevia.ComponentManagement.ModuleInfo
 		private void GetSystemInfo()
 		{
 			using (RegistryKey productKey = OpenRegistryKey(Registry.LocalMachine, productRegistryPath))
-			using (RegistryKey product = productKey.OpenSubKey("SystemInfo"))
+			using (RegistryKey systemInfo = productKey.OpenSubKey("SystemInfo"))
 			{
 				// A missing value returns null, so ToString throws NullReferenceException.
-				productName = product.GetValue("Name").ToString();
-				productVersion = product.GetValue("Version").ToString();
-				productVersionInfo = product.GetValue("VersionInfo").ToString();
+				productName = systemInfo.GetValue("Name").ToString();
+				productVersion = systemInfo.GetValue("Version").ToString();
+				productVersionInfo = systemInfo.GetValue("VersionInfo").ToString();
 			}
 		}
 	}
